@@ -1,0 +1,51 @@
+namespace Quavavo.Britetix.Tasks
+{
+    using System;
+    using System.Collections.Generic;
+    using Quavavo.Britetix.Packages;
+
+    internal sealed class RestorePackageComparer : Comparer<ComposedPackage>
+    {
+        private RestorePackageComparer()
+        {
+        }
+
+        /// <returns>Wert = 0: wenn beide Pakete den gleichen Lokalitäts-Vorrang und den gleichen ZIP-Zeitstempel haben.</returns>
+        /// <returns>Wert &gt; 0: wenn das <paramref name="a"/>-Paket die passendere Lokalität hat oder wenn es vom Zeitstempel her neuer ist.</returns>
+        /// <returns>Wert &lt; 0: wenn das <paramref name="b"/>-Paket die passendere Lokalität hat oder wenn es vom Zeitstempel her neuer ist.</returns>
+        public override int Compare(ComposedPackage a, ComposedPackage b)
+        {
+            if (object.ReferenceEquals(a, b))
+                return 0;
+
+            if (b == null)
+                return 1;
+
+            if (a == null)
+                return -1;
+
+            if(b.Locality == null)
+                return 1;
+
+            if(a.Locality == null)
+                return -1;
+
+            // Zeitdifferenz berechnen:
+            TimeSpan tsa = a.Timestamp - b.Timestamp;
+
+            // Wenn der Zeitstempel der Pakete um mehr als zwei Stunden abweicht, dann wird er als Vergleichskriterium verwendet:
+            if(Math.Abs(tsa.TotalHours) > 2)
+                return (int)tsa.TotalSeconds;
+
+            // Lokalität vergleichen:
+            int locaRes = -((int?) a.Locality - (int?) b.Locality) ?? 0;
+
+            if (locaRes != 0)
+                return locaRes;
+
+            // Manche Pakete wurden mit einem Delta ausgeliefert. Der Zeitstempel des neueren Paketes ist aber immer größer. Somit kann der Zeitstempel als letztes Vergleichskriterum herangezogen werden:
+            return (int)tsa.TotalSeconds;
+        }
+        public static readonly RestorePackageComparer Instance = new RestorePackageComparer();
+    }
+}
