@@ -56,7 +56,6 @@ namespace Quavavo.Britetix.Packages
             }
         }
 
-        [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity")]
         private PackageMetadata CreateFromPath(DirectoryInfo dir, Groups requestedGroup)
         {
             var location = GetType().Name + ".CreateFromPath(" + dir + "): ";
@@ -69,6 +68,30 @@ namespace Quavavo.Britetix.Packages
 
             var signature = PackageSignature.FromString(dir.Name);
 
+            var installer = new FileInfo(Path.Combine(dir.FullName, signature.NoComment + ".exe"));
+            if (!installer.Exists)
+            {
+                Log.Info(location + "Überspringe " + dir + ", da " + installer + " nicht gefunden wurde.");
+                return null;
+            }
+
+            var iniFile = new FileInfo(Path.Combine(dir.FullName, signature.NoComment + ".ini"));
+            if (!iniFile.Exists)
+            {
+                Log.Info(location + "Überspringe " + dir + ", da " + iniFile + " nicht gefunden wurde.");
+                return null;
+            }
+
+            var package = CreateFromIni(this, signature, new IniFile(iniFile.FullName), requestedGroup, location);
+            if (package != null)
+                package.Size = dir.EnumerateFiles("*", SearchOption.AllDirectories).Sum(file => file.Length);
+            return package;
+        }
+
+        /// <summary>Prüft die Signatur und die Schlüssel der ini-Datei eines Pakets, lokal wie auf dem Update-Server.</summary>
+        [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity")]
+        internal static PackageMetadata CreateFromIni(IPackageRepository repository, PackageSignature signature, IniFile ini, Groups requestedGroup, string location)
+        {
             if (signature.SourceVersion == null)
             {
                 Log.Warning(location + "Fehlende Quellversion");
@@ -93,21 +116,6 @@ namespace Quavavo.Britetix.Packages
                 return null;
             }
 
-            var installer = new FileInfo(Path.Combine(dir.FullName, signature.NoComment + ".exe"));
-            if (!installer.Exists)
-            {
-                Log.Info(location + "Überspringe " + dir + ", da " + installer + " nicht gefunden wurde.");
-                return null;
-            }
-
-            var iniFile = new FileInfo(Path.Combine(dir.FullName, signature.NoComment + ".ini"));
-            if (!iniFile.Exists)
-            {
-                Log.Info(location + "Überspringe " + dir + ", da " + iniFile + " nicht gefunden wurde.");
-                return null;
-            }
-
-            var ini = new IniFile(iniFile.FullName);
 
             var groupsString = ini["", "Groups"];
             if (groupsString == null)
@@ -188,14 +196,11 @@ namespace Quavavo.Britetix.Packages
 
             var dependencies = DependenciesCollection.Create(dependencyString, " ");
 
-            var size = dir.EnumerateFiles("*", SearchOption.AllDirectories).Sum(file => file.Length);
-
-            return new PackageMetadata(this, signature)
+            return new PackageMetadata(repository, signature)
             {
                 Timestamp = timestamp,
                 Methods = supportedMethods,
                 Dependencies = dependencies,
-                Size = size,
                 Caption = caption,
                 Description = description,
             };
@@ -214,9 +219,17 @@ namespace Quavavo.Britetix.Packages
         {
             var hashFilePath = Path.Combine(GetPath(signature), "hash.sha1");
 
+            using (var hashInputStream = new StreamReader(File.OpenRead(hashFilePath), new System.Text.UTF8Encoding(false)))
+            {
+                return ReadFileHashes(hashInputStream);
+            }
+        }
+
+        /// <summary>Liest die Zeilen <c>&lt;Hash&gt; *&lt;Datei&gt;</c> einer hash.sha1, lokal wie auf dem Update-Server.</summary>
+        internal static Dictionary<string, string> ReadFileHashes(TextReader hashInputStream)
+        {
             var fileHashes = new Dictionary<string, string>();
 
-            using (var hashInputStream = new StreamReader(File.OpenRead(hashFilePath), new System.Text.UTF8Encoding(false)))
             {
                 string fileAndHash;
                 while ((fileAndHash = hashInputStream.ReadLine()) != null)

@@ -1,0 +1,11 @@
+namespace Quavavo.Britetix.Tasks
+{
+    /// <summary>Die Abschnitte einer <see cref="TaskSequence"/>, in ihrer Reihenfolge.</summary>
+    public enum Stage
+    {
+        Retry,
+        Pre,
+        Main,
+        Post,
+    }
+}
