@@ -23,7 +23,7 @@ namespace Quavavo.Britetix.Tests
         public void CreateFromIniChecksTheSignature()
         {
             var ini = new IniFile(PackageFixture.Ini("Install"));
-            foreach (var signature in new[] { "probe_x_1.0", "probe_0", "probe_1.0_1.0" })
+            foreach (var signature in new[] { "probe_x_1.0", "probe_0", "probe_1.0_1.0", "probe_0_void" })
                 Assert.Null(LocalPackageRepository.CreateFromIni(InstalledBritetix.LocalPackageRepository, PackageSignature.FromString(signature), ini, Groups.Client, ""));
 
             var package = LocalPackageRepository.CreateFromIni(InstalledBritetix.LocalPackageRepository, PackageSignature.FromString("probe_0_1.0_Kommentar"), ini, Groups.Client, "");

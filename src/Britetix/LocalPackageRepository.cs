@@ -104,7 +104,7 @@ namespace Quavavo.Britetix.Packages
                 return null;
             }
 
-            if ((signature.SourceVersion ?? ApplicationVersion.Zero).IsZero && (signature.SourceVersion ?? ApplicationVersion.Void).IsVoid)
+            if ((signature.SourceVersion ?? ApplicationVersion.Zero).IsZero && (signature.DestinationVersion ?? ApplicationVersion.Void).IsVoid)
             {
                 Log.Info(location + "Überspringe Sperrpaket");
                 return null;
