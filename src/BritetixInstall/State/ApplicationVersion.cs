@@ -45,9 +45,11 @@ namespace Quavavo.Britetix.State
             return new ApplicationVersion(text, numbers);
         }
 
+        private int[] Parts => _parts ?? new int[0];
+
         public bool IsVoid => _parts == null && _text == VoidText;
 
-        public bool IsZero => !IsVoid && (_parts ?? new int[0]).All(part => part == 0);
+        public bool IsZero => !IsVoid && Parts.All(part => part == 0);
 
         public bool IsZeroOrVoid => IsZero || IsVoid;
 
@@ -56,8 +58,8 @@ namespace Quavavo.Britetix.State
             if (IsVoid || other.IsVoid)
                 return (IsVoid ? 1 : 0) - (other.IsVoid ? 1 : 0);
 
-            var left = _parts ?? new int[0];
-            var right = other._parts ?? new int[0];
+            var left = Parts;
+            var right = other.Parts;
             for (var i = 0; i < Math.Max(left.Length, right.Length); i++)
             {
                 var comparison = (i < left.Length ? left[i] : 0).CompareTo(i < right.Length ? right[i] : 0);
@@ -72,7 +74,7 @@ namespace Quavavo.Britetix.State
         public override bool Equals(object obj) => obj is ApplicationVersion other && Equals(other);
 
         public override int GetHashCode() =>
-            IsVoid ? -1 : (_parts ?? new int[0]).Reverse().SkipWhile(part => part == 0).Aggregate(17, (hash, part) => hash * 31 + part);
+            IsVoid ? -1 : Parts.Reverse().SkipWhile(part => part == 0).Aggregate(17, (hash, part) => hash * 31 + part);
 
         public static bool operator ==(ApplicationVersion left, ApplicationVersion right) => left.CompareTo(right) == 0;
 
