@@ -116,7 +116,6 @@ namespace Quavavo.Britetix.Packages
                 return null;
             }
 
-
             var groupsString = ini["", "Groups"];
             if (groupsString == null)
             {
