@@ -41,6 +41,7 @@ namespace Quavavo.Britetix.Tests
             Assert.Equal(new Uri("http://127.0.0.1:8000/pakete/"), Britetix.UpdateUrl);
             Britetix.UpdateUrl = null;
             Assert.Null(Britetix.UpdateUrl);
+            Britetix.UpdateUrl = null;
 
             Britetix.SetStartMenuPath("Quavavo");
             Assert.Equal(Path.Combine("Quavavo", "Kasse"), Britetix.GetStartMenuPath("Kasse"));

@@ -48,6 +48,9 @@ namespace Quavavo.Britetix.Tests
             WritePackage(Repository, "zusatz_0_1.0", Ini(AllMethods, "basis=1.0"));
             foreach (var signature in new[] { "kaputt_0_1.0", "netz_1.0_1.1" })
                 File.AppendAllText(Path.Combine(WritePackage(Repository, signature, Ini(AllMethods)), signature + ".exe"), "beschädigt");
+            foreach (var signature in new[] { "wahl_0_1.9", "wahl_0_1.10", "wahl_1.10_2.9", "wahl_1.10_2.10" })
+                WritePackage(Repository, signature, Ini(AllMethods));
+            WritePackage(Repository, "scheitern_1.0_1.1", Ini(AllMethods), "failing-installer.exe");
         }
 
         public static string[] Ini(string methods, string dependencies = "", string groups = "Client Server") => new[]
@@ -61,12 +64,12 @@ namespace Quavavo.Britetix.Tests
         };
 
         /// <summary>A package folder as the library reads it: the stand-in installer as &lt;signature&gt;.exe, the ini, hash.sha1.</summary>
-        public static string WritePackage(string baseDirectory, string signature, IEnumerable<string> ini)
+        public static string WritePackage(string baseDirectory, string signature, IEnumerable<string> ini, string installer = "Installer.exe")
         {
             var directory = Path.Combine(baseDirectory, signature);
             Directory.CreateDirectory(directory);
             Written.Add(directory);
-            File.Copy(Path.Combine(InstallerDirectory, "Installer.exe"), Path.Combine(directory, signature + ".exe"), true);
+            File.Copy(Path.Combine(InstallerDirectory, installer), Path.Combine(directory, signature + ".exe"), true);
             File.Copy(Path.Combine(InstallerDirectory, "Quavavo.Britetix.dll"), Path.Combine(directory, "Quavavo.Britetix.dll"), true);
             File.WriteAllLines(Path.Combine(directory, signature + ".ini"), ini);
             using (var sha = SHA1.Create())

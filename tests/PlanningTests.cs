@@ -42,6 +42,12 @@ namespace Quavavo.Britetix.Tests
         }
 
         [Fact]
+        public void OfPackagesOfTheSameTimeTheHigherDestinationVersionIsInstalled()
+        {
+            Assert.Equal("Main(Install:wahl_0_1.10 > Update:wahl_1.10_2.10)", InstallTaskSequence.Create(PackageFixture.App("wahl", "0")).ToString());
+        }
+
+        [Fact]
         public void ABackupAboveTheReachableVersionsCannotBeRestored()
         {
             var application = PackageFixture.App("plan", "0", BackupAt("1.3"));

@@ -58,6 +58,9 @@ namespace Quavavo.Britetix.Tests
             Assert.Equal("Fehler", restore.Status);
             Assert.Same(restore, application.IncompleteTask);
             application.IncompleteTask = null;
+
+            var uninstall = UninstallTask.CreateBest(PackageFixture.App("scheitern", "1.1"));
+            Assert.Equal("Fehler bei der Deinstallation von Testanwendung (1.1)", uninstall.Start(InstalledBritetix.Instance, true, true).UserMessage);
         }
 
         [Fact]

@@ -263,7 +263,7 @@ namespace Quavavo.Britetix.Packages
 
         internal TaskResult Uninstall(IStatusUpdateReceiver receiver, bool isSilent, bool isUnattended)
         {
-            return Run(receiver, "Uninstall", $"{Signature.SourceVersion}", isSilent, isUnattended);
+            return Run(receiver, "Uninstall", $"{Signature.DestinationVersion}", isSilent, isUnattended);
         }
 
         internal TaskResult Backup(IStatusUpdateReceiver receiver, string backupPath, bool isSilent, bool isUnattended)

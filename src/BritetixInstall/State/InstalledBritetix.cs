@@ -109,7 +109,7 @@ namespace Quavavo.Britetix.State
                 {
                     if (value == null)
                     {
-                        subKey?.DeleteValue(propertyName);
+                        subKey?.DeleteValue(propertyName, false);
                     }
                     else
                     {

@@ -36,9 +36,7 @@ namespace Quavavo.Britetix.Tasks
             {
                 var destinationA = a.Signature.DestinationVersion;
                 var destinationB = b.Signature.DestinationVersion;
-                var comp = string.CompareOrdinal(
-                    destinationA.HasValue ? (string)destinationA.Value : null,
-                    destinationB.HasValue ? (string)destinationB.Value : null);
+                var comp = Nullable.Compare(destinationA, destinationB);
                 if (comp != 0)
                     return comp;
             }

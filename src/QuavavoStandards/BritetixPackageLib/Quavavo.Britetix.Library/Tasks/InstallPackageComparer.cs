@@ -1,4 +1,5 @@
 using Quavavo.Britetix.Packages;
+using Quavavo.Britetix.State;
 using System;
 using System.Collections.Generic;
 
@@ -54,13 +55,9 @@ namespace Quavavo.Britetix.Tasks
                 return (int)difference.TotalSeconds;
             }
 
-            string versionA = a.Signature.DestinationVersion.HasValue
-                ? (string)a.Signature.DestinationVersion.Value
-                : null;
-            string versionB = b.Signature.DestinationVersion.HasValue
-                ? (string)b.Signature.DestinationVersion.Value
-                : null;
-            int cmp = string.CompareOrdinal(versionA, versionB);
+            ApplicationVersion? versionA = a.Signature.DestinationVersion;
+            ApplicationVersion? versionB = b.Signature.DestinationVersion;
+            int cmp = Nullable.Compare(versionA, versionB);
 
             if (cmp != 0)
             {
