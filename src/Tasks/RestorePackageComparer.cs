@@ -31,20 +31,20 @@ namespace Quavavo.Britetix.Tasks
                 return -1;
 
             // Zeitdifferenz berechnen:
-            TimeSpan tsa = a.Timestamp - b.Timestamp;
+            TimeSpan timeDifference = a.Timestamp - b.Timestamp;
 
             // Wenn der Zeitstempel der Pakete um mehr als zwei Stunden abweicht, dann wird er als Vergleichskriterium verwendet:
-            if(Math.Abs(tsa.TotalHours) > 2)
-                return (int)tsa.TotalSeconds;
+            if(Math.Abs(timeDifference.TotalHours) > 2)
+                return (int)timeDifference.TotalSeconds;
 
             // Lokalität vergleichen:
-            int locaRes = -((int?) a.Locality - (int?) b.Locality) ?? 0;
+            int localityDifference = -((int?) a.Locality - (int?) b.Locality) ?? 0;
 
-            if (locaRes != 0)
-                return locaRes;
+            if (localityDifference != 0)
+                return localityDifference;
 
             // Manche Pakete wurden mit einem Delta ausgeliefert. Der Zeitstempel des neueren Paketes ist aber immer größer. Somit kann der Zeitstempel als letztes Vergleichskriterum herangezogen werden:
-            return (int)tsa.TotalSeconds;
+            return (int)timeDifference.TotalSeconds;
         }
         public static readonly RestorePackageComparer Instance = new RestorePackageComparer();
     }

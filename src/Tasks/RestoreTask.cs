@@ -109,11 +109,11 @@ namespace Quavavo.Britetix.Tasks
             {
                 if (application is InstalledApplication)
                 {
-                    TaskResult makeReadableResult = this.Package.MakeLocal(this);
+                    TaskResult makeLocalResult = this.Package.MakeLocal(this);
 
-                    if (!makeReadableResult.IsOk)
+                    if (!makeLocalResult.IsOk)
                     {
-                        return makeReadableResult;
+                        return makeLocalResult;
                     }
 
                     application.IncompleteTask = this;

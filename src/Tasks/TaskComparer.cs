@@ -22,10 +22,10 @@ namespace Quavavo.Britetix.Tasks
                 return -1;
 
             // High-Level-Auftrag vergleichen:
-            int locaRes = a.Type - b.Type;
+            int typeDifference = a.Type - b.Type;
 
-            if (locaRes != 0)
-                return locaRes;
+            if (typeDifference != 0)
+                return typeDifference;
 
             // Manche Pakete wurden mit einem Delta ausgeliefert. Der Zeitstempel des neueren Paketes ist aber immer größer. Somit kann der Zeitstempel im Zweifelsfall als letztes Vergleichskriterum herangezogen werden:
             return (int)(a.Package.Timestamp - b.Package.Timestamp).TotalSeconds;

@@ -25,9 +25,9 @@ namespace Quavavo.Britetix.Tasks {
                 return -1;
             }
 
-            TimeSpan timeSpanPackageBla = a.Timestamp - b.Timestamp;
-            if (Math.Abs(timeSpanPackageBla.TotalHours) > 2) {
-                return (Int32)timeSpanPackageBla.TotalSeconds;
+            TimeSpan timeDifference = a.Timestamp - b.Timestamp;
+            if (Math.Abs(timeDifference.TotalHours) > 2) {
+                return (Int32)timeDifference.TotalSeconds;
             }
 
             Int32 localityDifference = -(a.Locality - b.Locality) ?? 0;
@@ -35,7 +35,7 @@ namespace Quavavo.Britetix.Tasks {
                 return localityDifference;
             }
 
-            return (Int32)timeSpanPackageBla.TotalSeconds;
+            return (Int32)timeDifference.TotalSeconds;
         }
 
         public static readonly UninstallPackageComparer Instance = new UninstallPackageComparer();
