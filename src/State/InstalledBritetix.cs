@@ -60,8 +60,7 @@ namespace Quavavo.Britetix.State
 
                 if (updateUrl != null)
                 {
-                    var webPackageRepository = new WebPackageRepository(updateUrl);
-                    packages.AddRange(webPackageRepository.LoadPackages(Group));
+                    packages.AddRange(new WebPackageRepository(updateUrl).LoadPackages(Group));
                 }
                 else
                 {
@@ -76,8 +75,7 @@ namespace Quavavo.Britetix.State
 
             try
             {
-                var localPackageRepository = LocalPackageRepository;
-                packages.AddRange(localPackageRepository.LoadPackages(Group));
+                packages.AddRange(LocalPackageRepository.LoadPackages(Group));
             }
             catch (Exception ex)
             {

@@ -51,7 +51,7 @@ namespace Quavavo.Britetix.Tasks
             }
 
             int locality = a.Locality.HasValue && b.Locality.HasValue
-                ? -((int)a.Locality.Value - (int)b.Locality.Value)
+                ? -(a.Locality.Value - b.Locality.Value)
                 : 0;
 
             return locality != 0 ? locality : (int)difference.TotalSeconds;

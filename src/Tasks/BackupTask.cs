@@ -98,9 +98,7 @@ namespace Quavavo.Britetix.Tasks
             }
 
             string prefix = $"{GetType().Name}({Package}).{nameof(TestRejection)}({application}): ";
-
-            ApplicationVersion appVersion = application.Version;
-            if (appVersion.IsZero)
+            if (application.Version.IsZero)
             {
                 Log.Debug(prefix + "Die Anwendung ist nicht installiert");
                 return RejectionReason.ApplicationNotInstalled;

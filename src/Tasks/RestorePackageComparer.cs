@@ -38,7 +38,7 @@ namespace Quavavo.Britetix.Tasks
                 return (int)timeDifference.TotalSeconds;
 
             // Lokalität vergleichen:
-            int localityDifference = -((int?) a.Locality - (int?) b.Locality) ?? 0;
+            int localityDifference = -(a.Locality - b.Locality) ?? 0;
 
             if (localityDifference != 0)
                 return localityDifference;

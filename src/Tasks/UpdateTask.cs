@@ -76,8 +76,7 @@ namespace Quavavo.Britetix.Tasks
                     return innerRejection;
             }
             var prefix = $"{GetType().Name}({Package}).{nameof(TestRejection)}({application}): ";
-            var version = application.Version;
-            if (version.IsZero)
+            if (application.Version.IsZero)
             {
                 Log.Debug(prefix + "Die Anwendung ist nicht installiert");
                 return RejectionReason.ApplicationNotInstalled;

@@ -49,8 +49,7 @@ namespace Quavavo.Britetix.Tasks.Sequences
             if (application == null)
                 throw new ArgumentNullException(nameof(application));
             var prefix = $"{nameof(BackupTaskSequence)}.{nameof(IsAllowed)}({application}): ";
-            var version = application.Version;
-            if (version.IsZeroOrVoid)
+            if (application.Version.IsZeroOrVoid)
             {
                 Log.Debug(prefix + "die Anwendung ist nicht (mehr) installiert und kann daher nicht gesichert werden");
                 return false;

@@ -79,8 +79,7 @@ namespace Quavavo.Britetix.Tasks.Sequences
             if (application == null)
                 throw new ArgumentNullException(nameof(application));
             var prefix = $"{nameof(InstallTaskSequence)}.{nameof(IsAllowed)}({application}): ";
-            var version = application.Version;
-            if (!version.IsZero)
+            if (!application.Version.IsZero)
             {
                 Log.Debug(prefix + "Die Anwendung ist bereits installiert");
                 return false;

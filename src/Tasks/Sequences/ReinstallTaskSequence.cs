@@ -113,8 +113,7 @@ namespace Quavavo.Britetix.Tasks.Sequences
             if (application == null)
                 throw new ArgumentNullException(nameof(application));
             var prefix = $"{nameof(ReinstallTaskSequence)}.{nameof(IsAllowed)}({application}): ";
-            var version = application.Version;
-            if (version.IsZero)
+            if (application.Version.IsZero)
             {
                 Log.Debug(prefix + "Die Anwendung ist nicht installiert und kann daher nicht repariert werden");
                 return false;
