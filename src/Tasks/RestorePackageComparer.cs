@@ -43,7 +43,7 @@ namespace Quavavo.Britetix.Tasks
             if (localityDifference != 0)
                 return localityDifference;
 
-            // Manche Pakete wurden mit einem Delta ausgeliefert. Der Zeitstempel des neueren Paketes ist aber immer größer. Somit kann der Zeitstempel als letztes Vergleichskriterum herangezogen werden:
+            // Manche Pakete wurden mit einem Delta ausgeliefert. Der Zeitstempel des neueren Paketes ist aber immer größer. Somit kann der Zeitstempel als letztes Vergleichskriterium herangezogen werden:
             return (int)timeDifference.TotalSeconds;
         }
         public static readonly RestorePackageComparer Instance = new RestorePackageComparer();

@@ -27,7 +27,7 @@ namespace Quavavo.Britetix.Tasks
             if (typeDifference != 0)
                 return typeDifference;
 
-            // Manche Pakete wurden mit einem Delta ausgeliefert. Der Zeitstempel des neueren Paketes ist aber immer größer. Somit kann der Zeitstempel im Zweifelsfall als letztes Vergleichskriterum herangezogen werden:
+            // Manche Pakete wurden mit einem Delta ausgeliefert. Der Zeitstempel des neueren Paketes ist aber immer größer. Somit kann der Zeitstempel im Zweifelsfall als letztes Vergleichskriterium herangezogen werden:
             return (int)(a.Package.Timestamp - b.Package.Timestamp).TotalSeconds;
         }
 

@@ -41,7 +41,7 @@ namespace Quavavo.Britetix.Tasks
                     return comp;
             }
 
-            // Bevorzuge ein lokales vor einem globalen Ziel ('Asynchron' ist größer als 'Synchron')
+            // Bevorzuge ein lokales vor einem globalen Ziel ('Http' ist größer als 'Local')
             {
                 var comp = -(a.Locality - b.Locality);
                 if (comp != 0)

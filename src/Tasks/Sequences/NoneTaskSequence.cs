@@ -11,7 +11,7 @@ namespace Quavavo.Britetix.Tasks.Sequences
         /// <returns>True, falls die Aktion möglich erscheint; andernfalls false.</returns>
         internal static bool IsAllowed()
         {
-            // Immmer ja
+            // Immer ja
             return true;
         }
     }
