@@ -41,7 +41,7 @@ namespace Quavavo.Britetix.Tasks
 
             if (!b.Locality.HasValue)
             {
-                return 1;
+                return a.Locality.HasValue ? 1 : 0;
             }
             if (!a.Locality.HasValue)
             {

@@ -24,7 +24,7 @@ namespace Quavavo.Britetix.Tasks
                 return -1;
 
             if (b.Locality == null)
-                return 1;
+                return a.Locality == null ? 0 : 1;
             if (a.Locality == null)
                 return -1;
 
