@@ -10,6 +10,7 @@ namespace Quavavo.Britetix.Tasks
     {
         private readonly AbstractTask _task;
         private readonly string _previousStatus;
+        private readonly bool _hasStatus;
         private readonly double? _previousProgress;
 
         internal StatusUpdateFrame(AbstractTask task, string status, double progress) : this(task, status, (double?)progress)
@@ -30,6 +31,7 @@ namespace Quavavo.Britetix.Tasks
             if (status != null)
             {
                 _previousStatus = task.Status;
+                _hasStatus = true;
                 task.Status = status;
             }
             if (progress != null)
@@ -41,7 +43,7 @@ namespace Quavavo.Britetix.Tasks
 
         public void Dispose()
         {
-            if (_previousStatus != null)
+            if (_hasStatus)
                 _task.Status = _previousStatus;
             if (_previousProgress != null)
                 _task.Progress = _previousProgress.Value;
